@@ -1,0 +1,51 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using Wellavik.UI.Text.Objects;
+
+namespace Wellavik.UI.Text.Filters;
+
+/// <summary>
+/// Erzeugt zlib-kompatible FlateDecode-Streams.
+/// </summary>
+public static class FlateEncoder
+{
+    /// <summary>
+    /// Komprimiert den übergebenen Datenpuffer in einen zlib-kompatiblen Stream.
+    /// </summary>
+    public static byte[] Encode(ReadOnlySpan<byte> data)
+    {
+        using MemoryStream output = new();
+        using (ZLibStream compression = new(output, CompressionLevel.Optimal, leaveOpen: true))
+        {
+            compression.Write(data);
+        }
+        return output.ToArray();
+    }
+
+    /// <summary>
+    /// Komprimiert ungefilterte Streamdaten und ergänzt eine Kopie des Wörterbuchs um
+    /// den Eintrag <c>/Filter /FlateDecode</c>. Ist bereits ein Filter gesetzt,
+    /// bleiben die Daten unverändert.
+    /// </summary>
+    public static PdfStream CompressStream(PdfDictionary baseDictionary, ReadOnlyMemory<byte> raw)
+    {
+        ArgumentNullException.ThrowIfNull(baseDictionary);
+
+        PdfDictionary dictionary = new();
+        foreach (KeyValuePair<string, PdfObject> item in baseDictionary.Entries)
+        {
+            dictionary[item.Key] = item.Value;
+        }
+
+        if (baseDictionary.ContainsKey("Filter"))
+        {
+            return new PdfStream(dictionary, raw);
+        }
+
+        byte[] encoded = Encode(raw.Span);
+        dictionary["Filter"] = new PdfName("FlateDecode");
+        return new PdfStream(dictionary, encoded);
+    }
+}
