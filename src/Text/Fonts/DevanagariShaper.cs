@@ -75,7 +75,7 @@ internal sealed class DevanagariShaper
         int j = start;
         int n = cp.Count;
         IndicSyllabic head = IndicCategory.Syllabic(cp[j]);
-        if (head is IndicSyllabic.Consonant or IndicSyllabic.ConsonantDead or IndicSyllabic.ConsonantFina)
+        if (head is IndicSyllabic.Consonant or IndicSyllabic.ConsonantDead or IndicSyllabic.ConsonantFinal)
         {
             // Consume the first consonant + an optional nukta + any conjunct repetitions
             // (consonant + virama, plus an optional nukta on each subsequent consonant).
@@ -222,12 +222,12 @@ internal sealed class DevanagariShaper
 
     private static bool IsConsonant(int cp) => IndicCategory.Syllabic(cp) switch
     {
-        IndicSyllabic.Consonant or IndicSyllabic.ConsonantDead or IndicSyllabic.ConsonantFina
+        IndicSyllabic.Consonant or IndicSyllabic.ConsonantDead or IndicSyllabic.ConsonantFinal
             or IndicSyllabic.ConsonantSubjoined or IndicSyllabic.ConsonantWithStacker => true,
         _ => false,
     };
 
     // Virama / Pure_Killer / Virama_For_Repha.
     private static bool IsVirama(int cp) => IndicCategory.Syllabic(cp) is
-        IndicSyllabic.Virama or IndicSyllabic.PureKiller or IndicSyllabic.ViramaForRepha;
+        IndicSyllabic.Virama or IndicSyllabic.PureKiller;
 }

@@ -253,8 +253,8 @@ public sealed class TrueTypeFont
                 for (int i = 0; i < parts.Count; i++)
                 {
                     GlyphComponent cp = parts[i];
-                    cp.Dx = (int)System.Math.Round(comps[i].Item6, System.MidpointRounding.AwayFromZero);
-                    cp.Dy = (int)System.Math.Round(comps[i].Item7, System.MidpointRounding.AwayFromZero);
+                    cp = cp with { Dx = (int)System.Math.Round(comps[i].Item6, System.MidpointRounding.AwayFromZero) };
+                    cp = cp with { Dy = (int)System.Math.Round(comps[i].Item7, System.MidpointRounding.AwayFromZero) };
                     parts[i] = cp;
                 }
         }
@@ -330,7 +330,7 @@ public sealed class TrueTypeFont
     {
         var runs = new GlyphSubstitution.Run[glyphIds.Count];
         for (int i = 0; i < glyphIds.Count; i++)
-            runs[i] = new GlyphSubstitution.Run(glyphIds[i], StartSource: i, SourceLength: 1);
+            runs[i] = new GlyphSubstitution.Run(glyphIds[i], FirstIndex: i, Length: 1);
         return runs;
     }
 
@@ -471,7 +471,7 @@ public sealed class TrueTypeFont
         _cmap = cmap;
     }
 
-    public (int xMin, int yMin, int xMax, int yMax) FontBBox { get; }
+    public (int XMin, int YMin, int XMax, int YMax) FontBBox { get; }
 
     // ---- Lesehilfen (fail-closed: Uebertreten des Puffers wirft, statt zu erraten) ----
     private static ushort U16(ReadOnlySpan<byte> span, int at)

@@ -110,7 +110,7 @@ internal sealed class BrahmicShaper
         var index = start;
         var count = cp.Count;
         var category = IndicCategory.Syllabic(cp[index]);
-        if (category is IndicSyllabic.Consonant or IndicSyllabic.ConsonantPrecedingRepha or IndicSyllabic.RepointPossibly)
+        if (category is IndicSyllabic.Consonant or IndicSyllabic.ConsonantPrecedingRepha or IndicSyllabic.ConsonantDead)
         {
             index++;
             if (index < count && IndicCategory.Syllabic(cp[index]) == IndicSyllabic.Nukta)
@@ -197,12 +197,12 @@ internal sealed class BrahmicShaper
     private static bool IsConsonant(int cp)
     {
         var category = IndicCategory.Syllabic(cp);
-        return category is IndicSyllabic.Consonant or IndicSyllabic.ConsonantPrecedingRepha or IndicSyllabic.RepointPossibly or IndicSyllabic.ConsonantSubjoined or IndicSyllabic.ConsonantWithStacker;
+        return category is IndicSyllabic.Consonant or IndicSyllabic.ConsonantPrecedingRepha or IndicSyllabic.ConsonantDead or IndicSyllabic.ConsonantSubjoined or IndicSyllabic.ConsonantWithStacker;
     }
 
     private static bool IsVirama(int cp)
     {
         var category = IndicCategory.Syllabic(cp);
-        return category is IndicSyllabic.ViramaTamil or IndicSyllabic.Halant or IndicSyllabic.Coeng;
+        return category is IndicSyllabic.Virama or IndicSyllabic.PureKiller or IndicSyllabic.InvisibleStacker;
     }
 }

@@ -555,13 +555,6 @@ public sealed class SchriftEintrag
     internal bool Defekt { get; set; }
 }
 
-/// <summary>Wer Schriften liefert: das Projekt geht der im System installierten vor.</summary>
-public enum SchriftHerkunft
-{
-    System,
-    Projekt,
-}
-
 /// <summary>
 /// Die Systemschriftordner je Plattform. Die Benutzerordner (macOS <c>~/Library/Fonts</c>, Linux <c>~/.fonts</c> und
 /// <c>$XDG_DATA_HOME/fonts</c>) gehören zum Konto des laufenden Prozesses.

@@ -147,6 +147,20 @@ public sealed class Schrift : IGlyphTypeface
     /// <inheritdoc/>
     public int Vorschub(int glyphId) => Font.AdvanceWidth(glyphId);
 
+    /// <inheritdoc/>
+    public PathGeometry Umriss(int glyphId)
+    {
+        if ((uint)glyphId >= (uint)GlyphAnzahl)
+            return KeinUmriss;
+
+        // Jeder Umriss wird einmal gelesen und dann mitgehalten.
+        using (_sperre.EnterScope())
+        {
+            _umrisse ??= new PathGeometry[GlyphAnzahl];
+            return _umrisse[glyphId] ??= LeseUmriss(glyphId);
+        }
+    }
+
     /// <summary>
     /// Liest eine Schrift aus dem Speicher.
     /// </summary>

@@ -1884,3 +1884,8 @@ public sealed class GlyphBoundsReader
         }
     }
 }
+
+/// <summary>
+/// Die Begrenzung eines Glyphs in Schriftraum-Einheiten.
+/// </summary>
+public readonly record struct GlyphBounds( int XMin, int YMin, int XMax, int YMax );
