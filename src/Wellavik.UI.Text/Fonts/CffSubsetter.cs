@@ -498,7 +498,9 @@ internal static partial class CffSubsetter
                 int lsubrOffset = privOffset + lsubrRel;
                 if (lsubrOffset != privOffset + privSize)
                 {
-                    throw new InvalidDataException("CFF: lokale Subrs nicht direkt hinter dem Private DICT.");
+                    // Die Subrs kommen direkt hinter das Private DICT; ihr Offset als 5-Byte-Zahl haelt die Groesse fest.
+                    byte[] ohneSubrs = BuildFdFontDict(privDict.FindAll(e => e.Operator != 19), 0, 0);
+                    privBytes = [.. ohneSubrs, .. EncodeInt5(ohneSubrs.Length + 6), .. OperatorBytes(19)];
                 }
 
                 var (items, end) = ReadIndex(span, lsubrOffset);

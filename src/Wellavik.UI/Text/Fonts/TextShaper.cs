@@ -278,13 +278,9 @@ internal static class TextShaper
     private static ShapedGlyph[] Position(ShapedGlyph[] glyphs, TrueTypeFont font, bool rtl)
     {
         GposEngine? d = MotorSpeicher.Gpos(font);
-        if (d != null)
-        {
-            return d.Apply(glyphs, rtl, "kern", "mark", "mkmk");
-        }
 
-        // Ohne GPOS: die Kerning-Paare der Schrift auf den Vorschub addieren
-        // (bei rechtsläufigen Läufen auf das jeweils folgende Glyph).
+        // Die Kerning-Paare der Schrift (kern und GPOS-PairPos, das GposEngine nicht anwendet)
+        // auf den Vorschub addieren (bei rechtsläufigen Läufen auf das jeweils folgende Glyph).
         for (int i = 0; font.HasKerning && i + 1 < glyphs.Length; i++)
         {
             glyphs[rtl ? i + 1 : i] = rtl
@@ -292,7 +288,7 @@ internal static class TextShaper
                 : glyphs[i] with { XAdvance = glyphs[i].XAdvance + font.Kerning(glyphs[i].Glyph, glyphs[i + 1].Glyph) };
         }
 
-        return glyphs;
+        return d != null ? d.Apply(glyphs, rtl, "kern", "mark", "mkmk") : glyphs;
     }
 
     // Setzt den Cluster der Glyphen ab first auf den Index ihres Codepunkts im Lauf;

@@ -16,8 +16,9 @@ internal static class Woff2GlyfTransform
         int instructionStreamSize = (int)U32(t, 32);
         ushort flags = U16(t, 2);
         int bitmapLength = (numGlyphs + 7) / 8;
+        int bboxBitmapLength = 4 * ((numGlyphs + 31) / 32);
         if (nContourStreamSize < 0 || nPointsStreamSize < 0 || flagStreamSize < 0 || glyphStreamSize < 0
-            || compositeStreamSize < 0 || bboxStreamSize < bitmapLength || instructionStreamSize < 0)
+            || compositeStreamSize < 0 || bboxStreamSize < bboxBitmapLength || instructionStreamSize < 0)
             throw new InvalidDataException("WOFF2: ungueltige Teilstromgroesse.");
         long streamsEnd = 36L + nContourStreamSize + nPointsStreamSize + flagStreamSize + glyphStreamSize
             + compositeStreamSize + bboxStreamSize + instructionStreamSize + ((flags & 0x0001) != 0 ? bitmapLength : 0);
@@ -30,8 +31,8 @@ internal static class Woff2GlyfTransform
         var glyphReader = new Reader(transformed, offset, glyphStreamSize); offset += glyphStreamSize;
         var compositeReader = new Reader(transformed, offset, compositeStreamSize); offset += compositeStreamSize;
         int bboxBitmapStart = offset;
-        var bboxReader = new Reader(transformed, offset + bitmapLength, bboxStreamSize - bitmapLength);
-        var bboxBitmap = transformed.AsSpan(bboxBitmapStart, bitmapLength);
+        var bboxReader = new Reader(transformed, offset + bboxBitmapLength, bboxStreamSize - bboxBitmapLength);
+        var bboxBitmap = transformed.AsSpan(bboxBitmapStart, bboxBitmapLength);
         offset += bboxStreamSize;
         var instructionReader = new Reader(transformed, offset, instructionStreamSize); offset += instructionStreamSize;
         ReadOnlySpan<byte> overlap = [];
