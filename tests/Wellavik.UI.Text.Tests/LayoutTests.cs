@@ -7,7 +7,7 @@ public class LayoutTests
     private static readonly Schrift DejaVu = Schriften.Schrift(Schriften.DejaVu);
     private static readonly TextFormatierer Formatierer = new();
 
-    private static string Zeile(string text, TextLayout layout, TextZeile zeile)
+    private static string Zeile(string text, TextZeile zeile)
     {
         int[] cps = Schriften.Cps(text);
         return string.Concat(cps.Skip(zeile.Anfang).Take(zeile.Laenge).Select(char.ConvertFromUtf32));
@@ -21,7 +21,7 @@ public class LayoutTests
         var layout = Formatierer.Formatiere(text, DejaVu, 16, 120);
 
         Assert.True(layout.Zeilen.Count >= 3);
-        Assert.Equal(text, string.Concat(layout.Zeilen.Select(z => Zeile(text, layout, z))));
+        Assert.Equal(text, string.Concat(layout.Zeilen.Select(z => Zeile(text, z))));
         Assert.All(layout.Zeilen.Skip(1), z => Assert.Equal(' ', text[z.Anfang - 1]));
         Assert.All(layout.Zeilen, z => Assert.InRange(z.Breite, 1, 120));
         Assert.Equal(layout.Zeilen.Max(z => z.Breite), layout.Breite);
