@@ -51,8 +51,9 @@ internal static class TrueTypeSubsetter
         using var glyf = new MemoryStream();
         var offsets = new int[map.Count + 1];
         var hmtx = new byte[map.Count * 4];
-        foreach (var (alt, neu) in map)
+        foreach (int alt in behalten)
         {
+            int neu = map[alt];
             offsets[neu] = (int)glyf.Length;
             BinaryPrimitives.WriteUInt16BigEndian(hmtx.AsSpan(neu * 4), (ushort)font.AdvanceWidth(alt));
             BinaryPrimitives.WriteInt16BigEndian(hmtx.AsSpan(neu * 4 + 2), font.LeftSideBearing(alt));
