@@ -110,6 +110,44 @@ public class ShapingTests
         Assert.True(marks[0].XAdvance > 0);
     }
 
+    // Gesetzt in Schrifteinheiten (Grösse = unitsPerEm): je Glyph (Glyph, x, YOffset) in sichtbarer Reihenfolge.
+    private static (int Glyph, int X, int Y)[] Gesetzt(string pfad, string text)
+    {
+        var schrift = Schriften.Schrift(pfad);
+        var zeile = new TextFormatierer().Formatiere(text, schrift, schrift.UnitsPerEm).Zeilen[0];
+        return [.. zeile.Laeufe.SelectMany(l => Enumerable.Range(0, l.Glyphen.Length)
+            .Select(i => (l.Glyphen[i], (int)(l.X + l.Positionen[i].X), (int)-l.Positionen[i].Y)))];
+    }
+
+    [Fact]
+    public void Thai_marks_sit_on_their_anchors()
+    {
+        Assert.Equal([(29, 0, 0), (92, 598, 0)], Gesetzt(Schriften.Noto("SansThai"), "กิ"));
+        Assert.Equal([(80, 0, 0), (103, 591, 0)], Gesetzt(Schriften.Noto("SansThai"), "ปู"));
+    }
+
+    [Fact]
+    public void Devanagari_marks_are_positioned_by_gpos()
+    {
+        Assert.Equal([(25, 0, 0), (69, 541, 0), (6, 541, 0)], Gesetzt(Schriften.Noto("SansDevanagari"), "कुं"));
+        Assert.Equal([(25, 0, 0), (71, 541, 0)], Gesetzt(Schriften.Noto("SansDevanagari"), "कृ"));
+    }
+
+    [Fact]
+    public void Marks_meet_only_the_base_anchors_of_their_own_lookup()
+    {
+        var kasras = Gesetzt(Schriften.DejaVu, "بِسْمِ الله").Where(g => g.Glyph == 1401);
+
+        Assert.Equal([(3348, -600), (6597, -350)], kasras.Select(g => (g.X, g.Y)));
+    }
+
+    [Fact]
+    public void Myanmar_syllable_ends_after_an_asat()
+    {
+        Assert.Equal([5, 8, 381, 372, 29], Gesetzt(Schriften.Noto("SansMyanmar"), "ခင်မေ").Select(g => g.Glyph));
+        Assert.Equal([372, 29], Gesetzt(Schriften.Noto("SansMyanmar"), "မေ").Select(g => g.Glyph));
+    }
+
     [Fact]
     public void Mixed_directions_come_in_visual_order_with_clusters()
     {

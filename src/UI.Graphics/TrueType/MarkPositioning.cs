@@ -87,6 +87,7 @@ internal sealed class MarkPositioning
         }
         int lookupListOff = gpos + U16(d, gpos + 8);
         ushort lookupCount = U16(d, lookupListOff);
+        int klassen = 0; // Klassennummern gelten je Subtabelle; spaetere werden hinter die frueheren gezaehlt.
         foreach (int li in lookup)
         {
             if (li >= lookupCount) continue;
@@ -99,19 +100,19 @@ internal sealed class MarkPositioning
                 if (type == 9)
                 {
                     if (U16(d, sub + 2) == 4)
-                        ReadMarkToBase(d, sub + (int)U32(d, sub + 4), marks, bases);
+                        klassen += ReadMarkToBase(d, sub + (int)U32(d, sub + 4), klassen, marks, bases);
                 }
                 else if (type == 4)
-                    ReadMarkToBase(d, sub, marks, bases);
+                    klassen += ReadMarkToBase(d, sub, klassen, marks, bases);
             }
         }
     }
 
-    private static void ReadMarkToBase(ReadOnlySpan<byte> d, int sub,
+    private static int ReadMarkToBase(ReadOnlySpan<byte> d, int sub, int klassen,
         Dictionary<int, (int, int, int)> marks,
         Dictionary<int, (bool, int, int)[]> bases)
     {
-        if (U16(d, sub) != 1) return; // nur Format 1 existiert
+        if (U16(d, sub) != 1) return 0; // nur Format 1 existiert
         int markCovOff = sub + U16(d, sub + 2);
         int baseCovOff = sub + U16(d, sub + 4);
         int markClassCount = U16(d, sub + 6);
@@ -129,7 +130,7 @@ internal sealed class MarkPositioning
             int anchorOff = U16(d, entry + 2);
             if (anchorOff == 0) continue;
             var pt = ReadAnchor(d, markArrOff + anchorOff);
-            marks[markGids[i]] = (cls, pt.x, pt.y);
+            marks[markGids[i]] = (klassen + cls, pt.x, pt.y);
         }
 
         var baseGids = ReadCoverageList(d, baseCovOff);
@@ -138,17 +139,19 @@ internal sealed class MarkPositioning
         for (int i = 0; i < baseCount; i++)
         {
             if (i >= baseGids.Count) break;
-            var row = new (bool, int, int)[markClassCount];
+            var row = bases.GetValueOrDefault(baseGids[i], []);
+            Array.Resize(ref row, klassen + markClassCount);
             int rowOff = baseEntriesStart + i * markClassCount * 2;
             for (int k = 0; k < markClassCount; k++)
             {
                 int anchorOff = U16(d, rowOff + k * 2);
                 if (anchorOff == 0) continue;
                 var pt = ReadAnchor(d, baseArrOff + anchorOff);
-                row[k] = (true, pt.x, pt.y);
+                row[klassen + k] = (true, pt.x, pt.y);
             }
             bases[baseGids[i]] = row;
         }
+        return markClassCount;
     }
 
     private static (int x, int y) ReadAnchor(ReadOnlySpan<byte> d, int at)

@@ -203,6 +203,6 @@ internal sealed class BrahmicShaper
     private static bool IsVirama(int cp)
     {
         var category = IndicCategory.Syllabic(cp);
-        return category is IndicSyllabic.Virama or IndicSyllabic.PureKiller or IndicSyllabic.InvisibleStacker;
+        return category is IndicSyllabic.Virama or IndicSyllabic.InvisibleStacker;
     }
 }

@@ -170,10 +170,7 @@ internal static class TextShaper
             }
             else if (sr.Script == Script.Devanagari)
             {
-                foreach (int gid in DevanagariShaper.For(font).ShapeTracked(sub, cluster))
-                {
-                    result.Add(new ShapedGlyph(gid, font.AdvanceWidth(gid), 0, 0));
-                }
+                result.AddRange(DevanagariShaper.For(font).ShapePositionedTracked(sub, cluster));
             }
             else if (sr.Script == Script.Tamil)
             {

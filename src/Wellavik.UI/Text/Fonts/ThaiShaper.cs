@@ -80,7 +80,7 @@ internal sealed class ThaiShaper
             int markGid = glyphs[i].Glyph;
             if (_marks != null && _marks.TryOffset(baseGid, markGid, out int dx, out int dy))
             {
-                glyphs[i] = glyphs[i] with { XOffset = dx, YOffset = dy };
+                glyphs[i] = glyphs[i] with { XOffset = dx - glyphs[basis].XAdvance, YOffset = dy };
             }
             else
             {
