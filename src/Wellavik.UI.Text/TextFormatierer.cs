@@ -54,7 +54,7 @@ public sealed partial class TextFormatierer
     }
 
     private static (double Oben, double Unten) Hoehe(TextAbschnitt a)
-        => ((a.Schrift.LineGap / 2 + a.Schrift.Ascent) * a.Groesse, (a.Schrift.LineGap / 2 - a.Schrift.Descent) * a.Groesse);
+        => a.Schrift is null ? (0, 0) : ((a.Schrift.LineGap / 2 + a.Schrift.Ascent) * a.Groesse, (a.Schrift.LineGap / 2 - a.Schrift.Descent) * a.Groesse);
 
     private static int LaufEnde(Schrift[] schriften, int[] abschnittVon, int[] stufe, int s, int ende)
     {

@@ -74,6 +74,19 @@ public class EmbedTests
     }
 
     [Fact]
+    public void Cid_keyed_cff_font_takes_the_callers_glyph_text()
+    {
+        var font = Schriften.Schrift(Schriften.NotoCjk, 0).Font;
+        int eins = font.GidForCodepoint('一'), mensch = font.GidForCodepoint('人');
+
+        var result = FontEmbedder.Embed(font, [eins, mensch], 1, compress: true, new Dictionary<int, string> { [eins] = "一", [mensch] = "人" });
+
+        string cmap = Encoding.Latin1.GetString(PdfTests.Inflate(((PdfStream)Objekt(result, 5)).RawData));
+        Assert.Contains($"<{result.GlyphMap[eins]:X4}> <4E00>", cmap);
+        Assert.Contains($"<{result.GlyphMap[mensch]:X4}> <4EBA>", cmap);
+    }
+
+    [Fact]
     public void Cff_index_uses_the_smallest_offset_size()
     {
         Assert.Equal([0, 0], CffSubsetter.EncodeIndex([]));

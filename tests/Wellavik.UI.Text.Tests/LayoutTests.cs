@@ -50,6 +50,15 @@ public class LayoutTests
     }
 
     [Fact]
+    public void Empty_text_needs_no_font()
+    {
+        var layout = Formatierer.Formatiere("", [new TextAbschnitt(0, null!, 12)]);
+
+        var zeile = Assert.Single(layout.Zeilen);
+        Assert.Equal((0, 0.0), (zeile.Laenge, zeile.Hoehe));
+    }
+
+    [Fact]
     public void Lines_align_to_the_paragraph_direction()
     {
         const string text = "aaa aaaaaaaaa";

@@ -58,4 +58,15 @@ public class PdfTests
         Assert.Equal(raw, Inflate(compressed.RawData));
         Assert.Equal(raw, kept.RawData.ToArray());
     }
+
+    [Fact]
+    public void Empty_data_deflates_to_a_zlib_stream_of_nothing()
+    {
+        byte[] leer = FlateEncoder.Encode([]);
+
+        Assert.Equal(8, leer[0] & 0x0F); // zlib-Kopf: Deflate, Prüfsumme durch 31 teilbar
+        Assert.Equal(0, (leer[0] << 8 | leer[1]) % 31);
+        Assert.Equal([0, 0, 0, 1], leer[^4..]); // Adler-32 von nichts
+        Assert.Empty(Inflate(leer));
+    }
 }

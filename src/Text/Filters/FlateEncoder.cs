@@ -16,6 +16,8 @@ public static class FlateEncoder
     /// </summary>
     public static byte[] Encode(ReadOnlySpan<byte> data)
     {
+        // Ohne Daten schreibt ZLibStream gar nichts; ein zlib-Stream braucht Kopf, leeren Endblock und Adler-32.
+        if (data.IsEmpty) return [0x78, 0x9C, 0x03, 0x00, 0x00, 0x00, 0x00, 0x01];
         using MemoryStream output = new();
         using (ZLibStream compression = new(output, CompressionLevel.Optimal, leaveOpen: true))
         {

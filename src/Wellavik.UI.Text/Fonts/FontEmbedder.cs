@@ -61,7 +61,7 @@ public static class FontEmbedder
         // A CID-keyed CFF source is subsetted by the CFF subsetter; any other source by the TrueType subsetter.
         if (program.IsCidKeyedCff)
         {
-            return EmbedCidKeyedSubset(program, usedGids, firstObjectNumber, compress);
+            return EmbedCidKeyedSubset(program, usedGids, firstObjectNumber, compress, glyphToTextByOriginalGid);
         }
 
         var (subset, glyphMap) = SubsetToUsedGlyphs(program, usedGids);
@@ -141,7 +141,8 @@ public static class FontEmbedder
         TrueTypeFont program,
         IReadOnlyCollection<int> usedGids,
         int firstObjectNumber,
-        bool compress)
+        bool compress,
+        IReadOnlyDictionary<int, string>? glyphToText)
     {
         // Try the subset; if it fails, or does not parse back as a CID-keyed CFF with the source's
         // glyph count, embed the whole source font instead.
@@ -151,7 +152,7 @@ public static class FontEmbedder
             var subset = TrueTypeFont.Parse(subsetBytes);
             if (subset.IsCidKeyedCff && subset.GlyphCount == program.GlyphCount)
             {
-                return EmbedWholeFont(subset, firstObjectNumber, compress, glyphToText: null);
+                return EmbedWholeFont(subset, firstObjectNumber, compress, glyphToText);
             }
         }
         catch (Exception)
@@ -159,7 +160,7 @@ public static class FontEmbedder
             // Fall through to the whole CID-keyed font embed below.
         }
 
-        return EmbedWholeFont(program, firstObjectNumber, compress, glyphToText: null);
+        return EmbedWholeFont(program, firstObjectNumber, compress, glyphToText);
     }
 
     /// <summary>
