@@ -149,6 +149,13 @@ public class ShapingTests
     }
 
     [Fact]
+    public void Indic_fonts_take_only_the_new_script_tags_lookups()
+    {
+        // ನ್ನ: blwf of knd2 joins virama + na behind the base; knda's (na + virama) put it in front.
+        Assert.Equal([23, 42, 115, 35], Gesetzt(Schriften.Noto("SansKannada"), "ಕನ್ನಡ").Select(g => g.Glyph));
+    }
+
+    [Fact]
     public void Mixed_directions_come_in_visual_order_with_clusters()
     {
         var glyphen = Forme(Schriften.Schrift(Schriften.DejaVu), "abc שלום 123");

@@ -462,8 +462,10 @@ internal sealed class GsubEngine
             var featureLookups = new Dictionary<string, int[]>();
             ushort featureCount = U16(d, featureListOff);
             int featureEntries = 0;
+            var alteFassung = AlteIndischeMerkmale(d, t);
             for (int i = 0; i < featureCount; i++)
             {
+                if (alteFassung.Contains(i)) continue;
                 int fr = featureListOff + 2 + i * 6;
                 string tag = Encoding.ASCII.GetString(d.Slice(fr, 4));
                 int fOff = featureListOff + U16(d, fr + 4);
@@ -485,6 +487,38 @@ internal sealed class GsubEngine
         }
         catch (Exception e) when (e is ArgumentException or IndexOutOfRangeException
                                   or InvalidOperationException) { return null; }
+    }
+
+    /// <summary>Die alten indischen Skript-Tags mit ihren neuen (Indic-Fassung 2).</summary>
+    static readonly Dictionary<string, string> NeueIndischeTags = new()
+    {
+        ["deva"] = "dev2", ["beng"] = "bng2", ["guru"] = "gur2", ["gujr"] = "gjr2", ["orya"] = "ory2",
+        ["taml"] = "tml2", ["telu"] = "tel2", ["knda"] = "knd2", ["mlym"] = "mlm2", ["mymr"] = "mym2",
+    };
+
+    /// <summary>Die Merkmale (Index in der FeatureList), die nur alte indische Skripte nennen, deren neue Fassung
+    /// die Schrift auch traegt. Die Lookups der alten Fassung erwarten deren umgestellte Folge (Konsonant vor
+    /// Virama) und liefen sonst neben denen der neuen; wie in HarfBuzz gilt allein die neue.</summary>
+    static HashSet<int> AlteIndischeMerkmale(ReadOnlySpan<byte> d, int gsub)
+    {
+        var skripte = new Dictionary<string, List<int>>();
+        int list = gsub + U16(d, gsub + 4);
+        for (int s = 0; s < U16(d, list); s++)
+        {
+            int script = list + U16(d, list + 2 + s * 6 + 4);
+            var merkmale = skripte[Encoding.ASCII.GetString(d.Slice(list + 2 + s * 6, 4))] = new List<int>();
+            for (int l = -1; l < U16(d, script + 2); l++)              // -1: die DefaultLangSys
+            {
+                int off = l < 0 ? U16(d, script) : U16(d, script + 8 + l * 6);
+                if (off == 0) continue;
+                merkmale.Add(U16(d, script + off + 2));                  // requiredFeatureIndex (0xFFFF: keines)
+                for (int k = 0; k < U16(d, script + off + 4); k++) merkmale.Add(U16(d, script + off + 6 + k * 2));
+            }
+        }
+        bool Alt(string tag) => NeueIndischeTags.TryGetValue(tag, out var neu) && skripte.ContainsKey(neu);
+        var alt = skripte.Where(e => Alt(e.Key)).SelectMany(e => e.Value).ToHashSet();
+        alt.ExceptWith(skripte.Where(e => !Alt(e.Key)).SelectMany(e => e.Value));
+        return alt;
     }
 
     static ushort U16(ReadOnlySpan<byte> s, int at) => BinaryPrimitives.ReadUInt16BigEndian(s[at..]);
