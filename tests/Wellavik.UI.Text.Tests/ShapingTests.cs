@@ -149,6 +149,13 @@ public class ShapingTests
     }
 
     [Fact]
+    public void Hebrew_pairs_are_kerned_in_logical_order()
+    {
+        // yod + tav: the pair (yod, tav) of the kern lookup narrows the gap by 20 units; (tav, yod) would give 14.
+        Assert.Equal([(107, 0, 0), (138, 665, 0)], Gesetzt(Schriften.Noto("SansHebrew"), "ית"));
+    }
+
+    [Fact]
     public void Indic_fonts_take_only_the_new_script_tags_lookups()
     {
         // ನ್ನ: blwf of knd2 joins virama + na behind the base; knda's (na + virama) put it in front.

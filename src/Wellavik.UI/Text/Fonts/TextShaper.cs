@@ -225,10 +225,7 @@ internal static class TextShaper
                     positioned[k] = new ShapedGlyph(ersetzt[k], font.AdvanceWidth(ersetzt[k]), 0, 0);
                 }
 
-                GposEngine? gpos = MotorSpeicher.Gpos(font);
-                result.AddRange(gpos != null
-                    ? gpos.Apply(positioned, true, new[] { "mark", "dist", "kern" })
-                    : positioned);
+                result.AddRange(Position(positioned, font, true, "mark", "dist", "kern"));
             }
             else
             {
@@ -248,7 +245,7 @@ internal static class TextShaper
                 }
 
                 result.AddRange(standardFeatures
-                    ? Position(placed, font, rtl)
+                    ? Position(placed, font, rtl, "kern", "mark", "mkmk")
                     : placed);
             }
 
@@ -272,7 +269,7 @@ internal static class TextShaper
         return n;
     }
 
-    private static ShapedGlyph[] Position(ShapedGlyph[] glyphs, TrueTypeFont font, bool rtl)
+    private static ShapedGlyph[] Position(ShapedGlyph[] glyphs, TrueTypeFont font, bool rtl, params string[] features)
     {
         GposEngine? d = MotorSpeicher.Gpos(font);
 
@@ -281,11 +278,11 @@ internal static class TextShaper
         for (int i = 0; font.HasKerning && i + 1 < glyphs.Length; i++)
         {
             glyphs[rtl ? i + 1 : i] = rtl
-                ? glyphs[i + 1] with { XAdvance = glyphs[i + 1].XAdvance + font.Kerning(glyphs[i + 1].Glyph, glyphs[i].Glyph) }
+                ? glyphs[i + 1] with { XAdvance = glyphs[i + 1].XAdvance + font.Kerning(glyphs[i].Glyph, glyphs[i + 1].Glyph) }
                 : glyphs[i] with { XAdvance = glyphs[i].XAdvance + font.Kerning(glyphs[i].Glyph, glyphs[i + 1].Glyph) };
         }
 
-        return d != null ? d.Apply(glyphs, rtl, "kern", "mark", "mkmk") : glyphs;
+        return d != null ? d.Apply(glyphs, rtl, features) : glyphs;
     }
 
     // Setzt den Cluster der Glyphen ab first auf den Index ihres Codepunkts im Lauf;
