@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.RegularExpressions;
 using Wellavik.UI.Text.Fonts;
 using Wellavik.UI.Text.Objects;
 using Wellavik.UI.Text.Writer;
@@ -44,6 +45,11 @@ public class EmbedTests
 
         Assert.Equal(dejaVu.GlyphCount, full.GlyphMap.Count);
         Assert.All(full.GlyphMap, e => Assert.Equal(e.Key, e.Value));
+        // A bfchar block holds at most 100 entries; Ghostscript misreads longer ones.
+        string cmap = Encoding.Latin1.GetString(((PdfStream)Objekt(full, 5)).RawData.Span);
+        var bloecke = Regex.Matches(cmap, @"(\d+) beginbfchar").Select(m => int.Parse(m.Groups[1].Value)).ToList();
+        Assert.True(bloecke.Count > 1);
+        Assert.All(bloecke, n => Assert.InRange(n, 1, 100));
         Assert.Same(freeSans, cff.SubsetProgram);
         Assert.All(cff.GlyphMap, e => Assert.Equal(e.Key, e.Value));
         var descriptor = (PdfDictionary)Objekt(cff, 3);

@@ -241,12 +241,17 @@ public static class Type0FontBuilder
         sb.Append("/CIDSystemInfo << /Registry (Adobe) /Ordering (UCS) /Supplement 0 >> def\n");
         sb.Append("/CMapName /Adobe-Identity-UCS def\n/CMapType 2 def\n");
         sb.Append("1 begincodespacerange\n<0000> <FFFF>\nendcodespacerange\n");
-        sb.Append(map.Count.ToString(System.Globalization.CultureInfo.InvariantCulture)).Append(" beginbfchar\n");
-        foreach (var (code, hex) in map)
+        // Ein bfchar-Block fasst hoechstens 100 Eintraege (CMap-Spezifikation, Adobe TN 5014).
+        foreach (var block in map.Chunk(100))
         {
-            sb.Append('<').Append(code.ToString("X4", System.Globalization.CultureInfo.InvariantCulture)).Append("> <").Append(hex).Append(">\n");
+            sb.Append(block.Length.ToString(System.Globalization.CultureInfo.InvariantCulture)).Append(" beginbfchar\n");
+            foreach (var (code, hex) in block)
+            {
+                sb.Append('<').Append(code.ToString("X4", System.Globalization.CultureInfo.InvariantCulture)).Append("> <").Append(hex).Append(">\n");
+            }
+            sb.Append("endbfchar\n");
         }
-        sb.Append("endbfchar\nendcmap\n");
+        sb.Append("endcmap\n");
         sb.Append("CMapName currentdict /CMap defineresource pop\nend\nend\n");
         return System.Text.Encoding.Latin1.GetBytes(sb.ToString());
     }
