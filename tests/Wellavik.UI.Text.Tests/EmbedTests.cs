@@ -55,6 +55,7 @@ public class EmbedTests
         var descriptor = (PdfDictionary)Objekt(cff, 3);
         Assert.Equal("OpenType", ((PdfName)((PdfStream)Objekt(cff, 4)).Dictionary["Subtype"]).Value);
         Assert.True(descriptor.ContainsKey("FontFile3"));
+        Assert.Equal((729, 900), (((PdfInteger)descriptor["CapHeight"]).Value, ((PdfInteger)descriptor["Ascent"]).Value));
         Assert.Throws<InvalidDataException>(() => TrueTypeSubsetter.SubsetWithMap(freeSans, [1]));
     }
 

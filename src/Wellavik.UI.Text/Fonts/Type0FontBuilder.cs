@@ -109,7 +109,7 @@ public static class Type0FontBuilder
             ["ItalicAngle"] = new PdfInteger(0),
             ["Ascent"] = new PdfInteger(Scaled(font.Ascent)),
             ["Descent"] = new PdfInteger(Scaled(font.Descent)),
-            ["CapHeight"] = new PdfInteger(Scaled(font.Ascent)),
+            ["CapHeight"] = new PdfInteger(Scaled(font.CapHeight != 0 ? font.CapHeight : font.Ascent)),
             ["StemV"] = new PdfInteger(80),
             [cffOutlines ? "FontFile3" : "FontFile2"] = new PdfReference(streamObj.Number, 0),
         };
