@@ -21,6 +21,7 @@ public class EmbedTests
         Assert.Equal([10, 11, 12, 13, 14], result.Objects.Select(o => o.Id.Number));
         Assert.Equal(15, result.NextObjectNumber);
         Assert.InRange(result.SubsetProgram.GlyphCount, used.Count + 2, 10);
+        Assert.True(Schriften.HeadChecksumStimmt(result.SubsetProgram.Bytes.Span));
         Assert.True(font.GlyphCount > 1000);
         foreach (int gid in used.Concat(font.CompositeComponents(font.GidForCodepoint(0xEB))))
             Assert.Equal(font.AdvanceWidth(gid), result.SubsetProgram.AdvanceWidth(result.GlyphMap[gid]));
@@ -73,6 +74,7 @@ public class EmbedTests
         Assert.Equal("CIDFontType0", ((PdfName)cidFont["Subtype"]).Value);
         Assert.Equal("CIDFontType0C", ((PdfName)fontFile.Dictionary["Subtype"]).Value);
         Assert.Equal(font.GlyphCount, result.SubsetProgram.GlyphCount);
+        Assert.True(Schriften.HeadChecksumStimmt(result.SubsetProgram.Bytes.Span));
         var cids = font.CidKeyedGidToCid()!;
         Assert.All(used, gid => Assert.Equal(cids[gid], result.GlyphMap[gid]));
         var charStrings = CffSubsetter.ExtractCharStrings(result.SubsetProgram);

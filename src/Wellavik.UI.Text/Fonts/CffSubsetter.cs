@@ -1322,6 +1322,11 @@ internal static partial class CffSubsetter
             if (font.TryGetTable(tag, out int offset, out int length) && offset >= 0 && offset + length <= span.Length)
             {
                 tables[tag] = span.Slice(offset, length).ToArray();
+                if (tag == "head" && length >= 12)
+                {
+                    // Die Pruefsumme der head-Tabelle zaehlt ihr checkSumAdjustment als 0.
+                    BinaryPrimitives.WriteUInt32BigEndian(tables[tag].AsSpan(8), 0);
+                }
             }
         }
 
@@ -1358,7 +1363,6 @@ internal static partial class CffSubsetter
 
         if (directory.TryGetValue("head", out int headOffset) && headOffset + 12 <= output.Length)
         {
-            BinaryPrimitives.WriteUInt32BigEndian(output.AsSpan(headOffset + 8), 0);
             uint adjustment = 0xB1B0AFBAu - Checksum(output);
             BinaryPrimitives.WriteUInt32BigEndian(output.AsSpan(headOffset + 8), adjustment);
         }

@@ -63,6 +63,9 @@ internal static class SfntWriter
             buffer[toc + 2] = (byte)name[2];
             buffer[toc + 3] = (byte)name[3];
             sortiert[i].Data.CopyTo(buffer.AsSpan(offsets[i]));
+            // Die Prüfsumme der head-Tabelle zählt ihr CheckSumAdjustment als 0.
+            if (sortiert[i].Tag == "head" && sortiert[i].Data.Length >= 12)
+                BinaryPrimitives.WriteUInt32BigEndian(buffer.AsSpan(offsets[i] + 8), 0);
             BinaryPrimitives.WriteUInt32BigEndian(
                 buffer.AsSpan(toc + 4), Checksum(buffer, offsets[i], sortiert[i].Data.Length));
             BinaryPrimitives.WriteUInt32BigEndian(buffer.AsSpan(toc + 8), (uint)offsets[i]);
@@ -77,7 +80,6 @@ internal static class SfntWriter
             int offset = offsets[kopf];
             if (offset + 12 <= buffer.Length)
             {
-                BinaryPrimitives.WriteUInt32BigEndian(buffer.AsSpan(offset + 8), 0);
                 uint gesamt = Checksum(buffer, 0, buffer.Length);
                 BinaryPrimitives.WriteUInt32BigEndian(
                     buffer.AsSpan(offset + 8), 0xB1B0AFBA - gesamt);
