@@ -32,14 +32,14 @@ internal static class SfntWriter
         List<(string Tag, byte[] Data)> sortiert = tables
             .OrderBy(t => t.Tag, StringComparer.Ordinal).ToList();
         int n = sortiert.Count;
-        int uebereinstimmend = 1, halbe = 0;
-        while (uebereinstimmend * 2 <= n)
+        int searchRange = 1, entrySelector = 0;
+        while (searchRange * 2 <= n)
         {
-            uebereinstimmend *= 2;
-            halbe++;
+            searchRange *= 2;
+            entrySelector++;
         }
-        uebereinstimmend *= 16;
-        int entsprechend = n * 16 - uebereinstimmend, pos = 12 + n * 16;
+        searchRange *= 16;
+        int rangeShift = n * 16 - searchRange, pos = 12 + n * 16;
         int[] offsets = new int[n];
         for (int i = 0; i < n; i++)
         {
@@ -50,9 +50,9 @@ internal static class SfntWriter
         byte[] buffer = new byte[pos];
         BinaryPrimitives.WriteUInt32BigEndian(buffer.AsSpan(0), sfntVersion);
         BinaryPrimitives.WriteUInt16BigEndian(buffer.AsSpan(4), (ushort)n);
-        BinaryPrimitives.WriteUInt16BigEndian(buffer.AsSpan(6), (ushort)uebereinstimmend);
-        BinaryPrimitives.WriteUInt16BigEndian(buffer.AsSpan(8), (ushort)halbe);
-        BinaryPrimitives.WriteUInt16BigEndian(buffer.AsSpan(10), (ushort)entsprechend);
+        BinaryPrimitives.WriteUInt16BigEndian(buffer.AsSpan(6), (ushort)searchRange);
+        BinaryPrimitives.WriteUInt16BigEndian(buffer.AsSpan(8), (ushort)entrySelector);
+        BinaryPrimitives.WriteUInt16BigEndian(buffer.AsSpan(10), (ushort)rangeShift);
 
         int toc = 12;
         for (int i = 0; i < n; i++)

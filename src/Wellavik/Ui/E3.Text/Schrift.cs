@@ -348,7 +348,7 @@ public sealed class Schrift : IGlyphTypeface
 
         // Erst alle Längen prüfen, bevor eine von ihnen auch nur gelesen wird.
         var gesamt = 0L;
-        var huecke = new (int offset, int length)[tabellenAnzahl];
+        var bereiche = new (int offset, int length)[tabellenAnzahl];
 
         for (var i = 0; i < tabellenAnzahl; i++)
         {
@@ -362,7 +362,7 @@ public sealed class Schrift : IGlyphTypeface
             if ((gesamt += laenge) > MaxSchriftBytes)
                 throw new InvalidDataException("Die Schrift in der Sammlung ist zu gross.");
 
-            huecke[i] = ((int)abstand, (int)laenge);
+            bereiche[i] = ((int)abstand, (int)laenge);
         }
 
         List<(string Tag, byte[] Daten)> tabellen = new(tabellenAnzahl);
@@ -370,7 +370,7 @@ public sealed class Schrift : IGlyphTypeface
         for (var i = 0; i < tabellenAnzahl; i++)
         {
             var rec = verzeichnis + 12 + 16 * i;
-            var (abstand, laenge) = huecke[i];
+            var (abstand, laenge) = bereiche[i];
             var tag = Encoding.ASCII.GetString(s.Slice(rec, 4));
             tabellen.Add((tag, s.Slice(abstand, laenge).ToArray()));
         }

@@ -264,7 +264,7 @@ public sealed class GlyphBoundsReader
 
         var count = xs.Length;
 
-        var bewachsen = false;
+        var fed = false;
         var start = 0;
 
         for ( var k = 0; k < numberOfContours; k++ )
@@ -278,11 +278,11 @@ public sealed class GlyphBoundsReader
                 sink, xs, ys, flags, start, end,
                 ( px, py ) => ( a * px + c * py + dx, b * px + d * py + dy ) );
 
-            bewachsen = true;
+            fed = true;
             start = end + 1;
         }
 
-        return bewachsen;
+        return fed;
     }
 
     /// <summary>
