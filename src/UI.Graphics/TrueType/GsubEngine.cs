@@ -248,9 +248,9 @@ internal sealed class GsubEngine
         int btClassDef = sub + U16(d, sub + 4);
         int inputClassDef = sub + U16(d, sub + 6);
         int laClassDef = sub + U16(d, sub + 8);
-        ushort btClassCount = U16(d, sub + 10);
+        ushort classSetCount = U16(d, sub + 10);
         int cls = ClassOf(d, inputClassDef, seq[i]);
-        if (cls >= btClassCount) return 0;
+        if (cls >= classSetCount) return 0;
         ushort ruleSetOff = U16(d, sub + 12 + cls * 2);
         if (ruleSetOff == 0) return 0;
         int rsOff = sub + ruleSetOff;

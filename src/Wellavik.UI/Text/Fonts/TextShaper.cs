@@ -160,7 +160,7 @@ internal static class TextShaper
         {
             int[] sub = new int[sr.Length];
             Array.Copy(filtered, sr.Start, sub, 0, sr.Length);
-            int centralGatterzug = result.Count;
+            int first = result.Count;
 
             cluster.Clear();
 
@@ -233,15 +233,15 @@ internal static class TextShaper
 
                 // Übrige Schriften: mit Standardmerkmalen ccmp/liga/clig und Positionierung,
                 // sonst die nominalen Glyphen mit ihren Vorschüben.
-                GsubEngine? ausschmuggler = standardFeatures ? MotorSpeicher.Gsub(font) : null;
-                List<int> ausklügeln = ausschmuggler != null
-                    ? ausschmuggler.ApplyTracked(nominal, cluster, "ccmp", "liga", "clig")
+                GsubEngine? gsub = standardFeatures ? MotorSpeicher.Gsub(font) : null;
+                List<int> ersetzt = gsub != null
+                    ? gsub.ApplyTracked(nominal, cluster, "ccmp", "liga", "clig")
                     : nominal;
 
-                ShapedGlyph[] placed = new ShapedGlyph[ausklügeln.Count];
-                for (int k = 0; k < ausklügeln.Count; k++)
+                ShapedGlyph[] placed = new ShapedGlyph[ersetzt.Count];
+                for (int k = 0; k < ersetzt.Count; k++)
                 {
-                    placed[k] = new ShapedGlyph(ausklügeln[k], font.AdvanceWidth(ausklügeln[k]), 0, 0);
+                    placed[k] = new ShapedGlyph(ersetzt[k], font.AdvanceWidth(ersetzt[k]), 0, 0);
                 }
 
                 result.AddRange(standardFeatures
@@ -250,7 +250,7 @@ internal static class TextShaper
             }
 
             // Jedem neuen Glyph den Index seines erzeugenden Codepunkts im Lauf zuordnen.
-            AssignClusters(result, centralGatterzug, cluster, origin, sr.Start, rawCodepoints);
+            AssignClusters(result, first, cluster, origin, sr.Start, rawCodepoints);
         }
 
         return result;
