@@ -156,10 +156,12 @@ public class ShapingTests
     }
 
     [Fact]
-    public void Indic_fonts_take_only_the_new_script_tags_lookups()
+    public void Fonts_take_the_lookups_of_the_default_language_systems_and_the_new_indic_tags()
     {
         // ನ್ನ: blwf of knd2 joins virama + na behind the base; knda's (na + virama) put it in front.
         Assert.Equal([23, 42, 115, 35], Gesetzt(Schriften.Noto("SansKannada"), "ಕನ್ನಡ").Select(g => g.Glyph));
+        // ल: the locl of the Marathi language system (glyph 580) is not for every Devanagari text.
+        Assert.Equal([54], Gesetzt(Schriften.Noto("SansDevanagari"), "ल").Select(g => g.Glyph));
     }
 
     [Fact]

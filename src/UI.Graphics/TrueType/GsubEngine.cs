@@ -462,10 +462,10 @@ internal sealed class GsubEngine
             var featureLookups = new Dictionary<string, int[]>();
             ushort featureCount = U16(d, featureListOff);
             int featureEntries = 0;
-            var alteFassung = AlteIndischeMerkmale(d, t);
+            var standard = StandardMerkmale(d, t);
             for (int i = 0; i < featureCount; i++)
             {
-                if (alteFassung.Contains(i)) continue;
+                if (!standard.Contains(i)) continue;
                 int fr = featureListOff + 2 + i * 6;
                 string tag = Encoding.ASCII.GetString(d.Slice(fr, 4));
                 int fOff = featureListOff + U16(d, fr + 4);
@@ -496,29 +496,25 @@ internal sealed class GsubEngine
         ["taml"] = "tml2", ["telu"] = "tel2", ["knda"] = "knd2", ["mlym"] = "mlm2", ["mymr"] = "mym2",
     };
 
-    /// <summary>Die Merkmale (Index in der FeatureList), die nur alte indische Skripte nennen, deren neue Fassung
-    /// die Schrift auch traegt. Die Lookups der alten Fassung erwarten deren umgestellte Folge (Konsonant vor
-    /// Virama) und liefen sonst neben denen der neuen; wie in HarfBuzz gilt allein die neue.</summary>
-    static HashSet<int> AlteIndischeMerkmale(ReadOnlySpan<byte> d, int gsub)
+    /// <summary>Die Merkmale (Index in der FeatureList), die die Standard-Sprachsysteme der Skripte nennen, ohne die
+    /// alten indischen Skripte, deren neue Fassung die Schrift auch traegt: sprachgebundene Merkmale (etwa das
+    /// marathische locl) gelten nicht fuer jeden Text, und die Lookups der alten indischen Fassung erwarten deren
+    /// umgestellte Folge (Konsonant vor Virama). So waehlt auch HarfBuzz ohne Sprachangabe.</summary>
+    static HashSet<int> StandardMerkmale(ReadOnlySpan<byte> d, int gsub)
     {
-        var skripte = new Dictionary<string, List<int>>();
         int list = gsub + U16(d, gsub + 4);
-        for (int s = 0; s < U16(d, list); s++)
+        var skripte = new List<string>();
+        for (int s = 0; s < U16(d, list); s++) skripte.Add(Encoding.ASCII.GetString(d.Slice(list + 2 + s * 6, 4)));
+        var merkmale = new HashSet<int>();
+        for (int s = 0; s < skripte.Count; s++)
         {
-            int script = list + U16(d, list + 2 + s * 6 + 4);
-            var merkmale = skripte[Encoding.ASCII.GetString(d.Slice(list + 2 + s * 6, 4))] = new List<int>();
-            for (int l = -1; l < U16(d, script + 2); l++)              // -1: die DefaultLangSys
-            {
-                int off = l < 0 ? U16(d, script) : U16(d, script + 8 + l * 6);
-                if (off == 0) continue;
-                merkmale.Add(U16(d, script + off + 2));                  // requiredFeatureIndex (0xFFFF: keines)
-                for (int k = 0; k < U16(d, script + off + 4); k++) merkmale.Add(U16(d, script + off + 6 + k * 2));
-            }
+            if (NeueIndischeTags.TryGetValue(skripte[s], out var neu) && skripte.Contains(neu)) continue;
+            int script = list + U16(d, list + 2 + s * 6 + 4), langSys = U16(d, script);
+            if (langSys == 0) continue;
+            merkmale.Add(U16(d, script + langSys + 2));                 // requiredFeatureIndex (0xFFFF: keines)
+            for (int k = 0; k < U16(d, script + langSys + 4); k++) merkmale.Add(U16(d, script + langSys + 6 + k * 2));
         }
-        bool Alt(string tag) => NeueIndischeTags.TryGetValue(tag, out var neu) && skripte.ContainsKey(neu);
-        var alt = skripte.Where(e => Alt(e.Key)).SelectMany(e => e.Value).ToHashSet();
-        alt.ExceptWith(skripte.Where(e => !Alt(e.Key)).SelectMany(e => e.Value));
-        return alt;
+        return merkmale;
     }
 
     static ushort U16(ReadOnlySpan<byte> s, int at) => BinaryPrimitives.ReadUInt16BigEndian(s[at..]);
