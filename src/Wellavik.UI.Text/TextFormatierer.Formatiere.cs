@@ -37,9 +37,18 @@ public sealed partial class TextFormatierer
 
         var umbruch = new Umbruch[n];
         Zeilenumbruch.Bestimme(cps, umbruch);
-        var bidi = BidiAlgorithm.Resolve(cps, TextShaper.AutoBase);
-        int[] stufe = [.. bidi.Levels];
-        bool absatzRtl = (bidi.ParagraphLevel & 1) == 1;
+        // Jeder Absatz (UAX #9 P1: bis hinter einen Absatztrenner, CR LF als einer) hat seine eigene Richtung;
+        // eine leere letzte Zeile hat die des Absatzes davor.
+        var stufe = new int[n];
+        var absatzRtl = new bool[n + 1];
+        for (int a = 0, e; a < n; a = e)
+        {
+            for (e = a; e < n && BidiClassTable.Of(cps[e]) != BidiClass.B;) e++;
+            e = Math.Min(n, e + (e + 1 < n && cps[e] == 0x0D && cps[e + 1] == 0x0A ? 2 : 1));
+            var bidi = BidiAlgorithm.Resolve(cps[a..e], TextShaper.AutoBase);
+            for (int i = a; i < e; i++) (stufe[i], absatzRtl[i]) = (bidi.Levels[i - a], (bidi.ParagraphLevel & 1) == 1);
+        }
+        absatzRtl[n] = n > 0 && absatzRtl[n - 1];
         var hart = new bool[n];
         var rtl = new bool[n];
         var vorschub = new double[n];
@@ -70,7 +79,7 @@ public sealed partial class TextFormatierer
                 if (ende == inhaltEnde) ende = stueckEnde;
                 int sichtbarEnde = ende;
                 while (sichtbarEnde > z && (hart[sichtbarEnde - 1] || Zeilenumbruch.IstLeerraum(cps[sichtbarEnde - 1]))) sichtbarEnde--;
-                var laeufe = Laeufe(cps, schriften, abschnitte, abschnittVon, z, sichtbarEnde, absatzRtl, stufe, links, rechts);
+                var laeufe = Laeufe(cps, schriften, abschnitte, abschnittVon, z, sichtbarEnde, absatzRtl[z], stufe, links, rechts);
                 zeilen.Add((z, sichtbarEnde, ende, laeufe, Summe(laeufe)));
                 z = ende;
             }
@@ -83,18 +92,18 @@ public sealed partial class TextFormatierer
         double breite = 0;
         foreach (var zeile in zeilen) breite = Math.Max(breite, zeile.Breite);
         double bezug = double.IsPositiveInfinity(maxBreite) ? breite : maxBreite;
-        bool rechtsbuendig = ausrichtung == TextAusrichtung.Rechts
-            || ausrichtung == (absatzRtl ? TextAusrichtung.Anfang : TextAusrichtung.Ende);
-
         var fertig = new TextZeile[zeilen.Count];
         double oben = 0;
         for (int k = 0; k < fertig.Length; k++)
         {
             var (anfang, sichtbarEnde, ende, laeufe, zeilenBreite) = zeilen[k];
+            bool rtlAbsatz = absatzRtl[anfang];
+            bool rechtsbuendig = ausrichtung == TextAusrichtung.Rechts
+                || ausrichtung == (rtlAbsatz ? TextAusrichtung.Anfang : TextAusrichtung.Ende);
             double einzug = Math.Max(0, ausrichtung == TextAusrichtung.Mitte ? (bezug - zeilenBreite) / 2 : rechtsbuendig ? bezug - zeilenBreite : 0);
-            Kanten(anfang, sichtbarEnde, ende, absatzRtl, einzug, laeufe, hart, vorschub, links, rechts, rtl);
+            Kanten(anfang, sichtbarEnde, ende, rtlAbsatz, einzug, laeufe, hart, vorschub, links, rechts, rtl);
             var (o, u) = Hoehen(abschnitte, abschnittVon, anfang, ende, n);
-            fertig[k] = new TextZeile(einzug, oben, oben + o, o + u, zeilenBreite, anfang, ende - anfang, absatzRtl, laeufe);
+            fertig[k] = new TextZeile(einzug, oben, oben + o, o + u, zeilenBreite, anfang, ende - anfang, rtlAbsatz, laeufe);
             oben += o + u;
         }
 

@@ -67,6 +67,7 @@ public class LayoutTests
         var mitte = Formatierer.Formatiere(text, DejaVu, 16, 100, TextAusrichtung.Mitte);
         var hebraeisch = Formatierer.Formatiere("שלום עולם", DejaVu, 16, 200);
         var ende = Formatierer.Formatiere(text, DejaVu, 16, double.PositiveInfinity, TextAusrichtung.Ende);
+        var absaetze = Formatierer.Formatiere("Hello\nשלום!", DejaVu, 16, 200);
 
         Assert.All(links.Zeilen, z => Assert.Equal(0, z.X));
         Assert.All(rechts.Zeilen, z => Assert.Equal(100, z.X + z.Breite, 6));
@@ -74,6 +75,9 @@ public class LayoutTests
         Assert.True(hebraeisch.Zeilen[0].RechtsNachLinks);
         Assert.Equal(200, hebraeisch.Zeilen[0].X + hebraeisch.Zeilen[0].Breite, 6);
         Assert.Equal(0, ende.Zeilen[0].X);
+        // each paragraph takes its own direction: the Hebrew one after the English one is right to left.
+        Assert.Equal([false, true], absaetze.Zeilen.Select(z => z.RechtsNachLinks));
+        Assert.Equal(200, absaetze.Zeilen[1].X + absaetze.Zeilen[1].Breite, 6);
         Assert.Equal(0, rechts.Caret(0).X - rechts.Zeilen[0].X, 6);
     }
 
