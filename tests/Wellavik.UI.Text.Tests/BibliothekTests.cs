@@ -56,6 +56,11 @@ public sealed class BibliothekTests : IDisposable
         Assert.Equal("Noto Sans CJK JP", bibliothek.FuerZeichen('漢', sans).Familie);
         Assert.Same(sans, bibliothek.FuerZeichen('a', sans));
         Assert.Same(sans, bibliothek.FuerZeichen(0x10FFFD, sans));
+        // a project font that no longer loads is passed over for the system's.
+        string weg = Kopie(Schriften.Noto("SansThai"));
+        bibliothek.HinzufuegenDatei(weg);
+        File.Delete(weg);
+        Assert.Equal("Noto Sans Thai", bibliothek.Finde("Noto Sans Thai")?.Familie);
     }
 
     [Fact]

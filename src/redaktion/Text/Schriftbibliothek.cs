@@ -256,18 +256,17 @@ public sealed class Schriftbibliothek
                 return schon;
             }
 
-            var kandidaten = Kandidaten(familie, SchriftHerkunft.Projekt);
-            if (kandidaten.Count == 0)
-            {
-                kandidaten = Kandidaten(familie, SchriftHerkunft.System);
-            }
-
+            // Projekt vor System; lässt sich keiner der mitgelieferten Schnitte laden, gelten die des Systems.
             Schrift? schrift = null;
-            while (schrift is null && kandidaten.Count > 0)
+            foreach (var herkunft in (SchriftHerkunft[])[SchriftHerkunft.Projekt, SchriftHerkunft.System])
             {
-                var gewaehlt = Schriftabgleich.Waehle(kandidaten.ToList(), gewicht, breite, kursiv)!;
-                schrift = Lade(gewaehlt);
-                kandidaten.Remove(gewaehlt);
+                var kandidaten = Kandidaten(familie, herkunft);
+                while (schrift is null && kandidaten.Count > 0)
+                {
+                    var gewaehlt = Schriftabgleich.Waehle(kandidaten.ToList(), gewicht, breite, kursiv)!;
+                    schrift = Lade(gewaehlt);
+                    kandidaten.Remove(gewaehlt);
+                }
             }
 
             return schnitte[suche] = schrift;
